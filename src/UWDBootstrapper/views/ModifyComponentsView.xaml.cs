@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Media;
+using BootstrapperUX.ViewModels;
+using UWDBootstrapper_Common;
+
+namespace BootstrapperUX.Views
+{
+    [System.ComponentModel.Composition.Export("ModifyComponentsView", typeof(UserControl))]
+    [System.ComponentModel.Composition.PartCreationPolicy(System.ComponentModel.Composition.CreationPolicy.NonShared)]
+    public partial class ModifyComponentsView : UserControl
+    {
+        private const int COMPONENTS_CHECKBOX_TOP_MARGIN_SPACE = 25;
+        private const int COMPONENTS_FONT_SIZE = 14;
+
+        private List<UIElement> m_componentSelectionList;
+        private readonly Thickness FIRST_CHECKBOX_COMPONENT_MARGIN = new Thickness(32, 100, 0, 0);
+
+        [System.ComponentModel.Composition.ImportingConstructor]
+        public ModifyComponentsView(ModifyComponentsViewModel viewModel)
+        {
+            DataContext = viewModel;
+            InitializeComponent();
+            m_componentSelectionList = new List<UIElement>();
+            ModifyMessageTextBlock.Text = viewModel.InstallerUIWindowViewModel.Model.GetLocalizedString("IDS_Modify_ComponentsSelection");
+
+            if (viewModel.InstallerUIWindowViewModel.Model.IsElevated)
+            {
+                ModifyButton.Content = viewModel.InstallerUIWindowViewModel.Model.GetLocalizedString("IDS_Modify_Modify");
+            }
+            else
+            {
+                SetUACIcon(ModifyButton, "IDS_Modify_Modify");
+            }
+        }
+
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            var viewModel = this.DataContext as ModifyComponentsViewModel;
+            if (viewModel == null)
+            {
+                throw new ArgumentNullException("viewModel");
+            }
+
+            viewModel.InitSelectedFeatures();
+            ISelectableFeature[] featureList = viewModel.InstallerUIWindowViewModel.Model.BundleDefinition.SelectableFeatures.Select((Func<KeyValuePair<string, ISelectableFeature>, ISelectableFeature>)(x => x.Value)).ToArray();
+
+            BuildComponentMultiSelectionList(featureList);
+
+            base.OnRender(drawingContext);
+        }
+
+        private void BuildComponentMultiSelectionList(ISelectableFeature[] featureList)
+        {
+            Thickness checkBoxComponentMargin = FIRST_CHECKBOX_COMPONENT_MARGIN;
+            var featureListLen = 0;
+
+            var viewModel = this.DataContext as ModifyComponentsViewModel;
+            if (viewModel == null)
+            {
+                throw new ArgumentNullException("viewModel");
+            }
+
+            ClearComponentsList();
+
+            foreach (var iSelectableFeature in featureList)
+            {
+                var checkBox = new CheckBox();
+                checkBox.Name = $"{iSelectableFeature.Id}_Checkbox";
+                checkBox.Content = iSelectableFeature.LocalizedName;
+                checkBox.HorizontalAlignment = HorizontalAlignment.Left;
+                checkBox.VerticalAlignment = VerticalAlignment.Top;
+                checkBox.Margin = checkBoxComponentMargin;
+                checkBox.FontSize = 14;
+                checkBox.ToolTip = iSelectableFeature.LocalizedDescription;
+
+                checkBoxComponentMargin.Top += 25;
+
+                Binding b = new Binding();
+                b.Source = viewModel.CheckedFeaturesCollection;
+                b.Path = new PropertyPath(string.Format("[{0}]", featureListLen));
+
+                BindingOperations.SetBinding(checkBox, ToggleButton.IsCheckedProperty, b);
+
+                m_componentSelectionList.Add(checkBox);
+                ModifyComponentsPanelGrid.Children.Add(checkBox);
+
+                featureListLen++;
+            }
+        }
+
+        private void ClearComponentsList()
+        {
+            foreach (var uiElement in m_componentSelectionList)
+            {
+                ModifyComponentsPanelGrid.Children.Remove(uiElement);
+            }
+
+            m_componentSelectionList.Clear();
+        }
+
+        private void SetUACIcon(Button button, string localizedString)
+        {
+            StackPanel sp_content;
+            Label lb_content;
+            Image imageUAC;
+
+            sp_content = new StackPanel();
+            sp_content.Orientation = Orientation.Horizontal;
+
+            var src = (this.DataContext as ModifyComponentsViewModel)?.InstallerUIWindowViewModel.WpfWrapper.CreateUACIcon();
+            imageUAC = new Image();
+            imageUAC.Source = src;
+            imageUAC.Width = 15;
+            imageUAC.Height = 15;
+            imageUAC.Margin = new Thickness(0, 0, 4, 0);
+            lb_content = new Label();
+            lb_content.Content = (this.DataContext as ModifyComponentsViewModel)?.InstallerUIWindowViewModel.Model.GetLocalizedString(localizedString);
+            lb_content.Height = 20;
+            sp_content.Children.Add(imageUAC);
+            sp_content.Children.Add(lb_content);
+
+            button.Content = sp_content;
+        }
+    }
+}

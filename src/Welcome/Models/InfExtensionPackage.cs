@@ -1,0 +1,11 @@
+using UWDBootstrapper_Common;
+
+namespace BootstrapperUX.Models
+{
+    public class InfExtensionPackage : InfPackage
+    {
+        public InfExtensionPackage()
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using UWDBootstrapper_Common;
+
+namespace BootstrapperUX.Models
+{
+    public class InfExtensionPayload : InfPayload
+    {
+        public InfExtensionPayload()
+        {
+        }
+
+        public string InfPath { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using UWDBootstrapper_Common;
+
+namespace BootstrapperUX.Models
+{
+    public class InfPayload : Payload
+    {
+        public InfPayload()
+        {
+        }
+    }
+}
