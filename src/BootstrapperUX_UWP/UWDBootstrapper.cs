@@ -26,6 +26,7 @@ using CommonUtils.Win32Api;
 using CommonUtils.Testing;
 using BootstrapperUX.Models;
 using BootstrapperUX.Views;
+using LogLevel = CommonUtils.OsDebugLog.LogLevel;
 
 
 namespace BootstrapperUX

@@ -15,6 +15,7 @@ namespace BootstrapperUX.ViewModels
     using Prism.Mvvm;
     using UWDBootstrapper_Common;
     using Views;
+    using LogLevel = CommonUtils.OsDebugLog.LogLevel;
 
     [Export]
     [PartCreationPolicy(CreationPolicy.NonShared)]
@@ -179,6 +180,13 @@ namespace BootstrapperUX.ViewModels
                 }
 
                 cancelDialog.Close();
+            }
+            else
+            {
+                this.Model.Result = InstallBundleResult.Cancel;
+                this.Model.ReturnCode = ReturnCode.ERROR_INSTALL_USEREXIT;
+                this.Model.ResultMessage = this.Model.GetLocalizedString("Error_1602");
+                this.Model.InteractionService.CloseUI();
             }
         }
 

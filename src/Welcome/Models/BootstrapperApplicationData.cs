@@ -217,6 +217,10 @@ namespace BootstrapperUX.Models
                         {
                             payload = new InfComponentPayload();
                         }
+                        else if (package is InfExtensionPackage)
+                        {
+                            payload = new InfExtensionPayload() { InfPath = name };
+                        }
                         else
                         {
                             payload = new InfPayload();

@@ -30,8 +30,9 @@ namespace BootstrapperUX.Views
             {
                 RepairButton.Content = viewModel.InstallerUIWindowViewModel.Model.GetLocalizedString("IDS_Modify_Repair");
                 UninstallButton.Content = viewModel.InstallerUIWindowViewModel.Model.GetLocalizedString("IDS_Modify_Uninstall");
-                ModifyButton.Content = viewModel.InstallerUIWindowViewModel.Model.GetLocalizedString("IDS_Modify_Modify");
             }
+
+            ModifyButton.Content = viewModel.InstallerUIWindowViewModel.Model.GetLocalizedString("IDS_Modify_Modify");
         }
 
 		private void SetUACIcon(Button button, string localizedString)

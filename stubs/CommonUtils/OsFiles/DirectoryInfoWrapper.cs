@@ -1,0 +1,10 @@
+// Stand-in for the CommonUtils library's OsFiles part: directory operations wrapper handed to FileSystem.
+namespace CommonUtils.OsFiles
+{
+    public class DirectoryInfoWrapper
+    {
+        public DirectoryInfoWrapper()
+        {
+        }
+    }
+}
