@@ -280,10 +280,11 @@ namespace BurnHost
             int hr = application.OnDetectBegin(GetText("WixBundleInstalled") == "1", m_packageIds.Count) == Result.Cancel ? E_INSTALLUSEREXIT : S_OK;
             if (hr == S_OK)
             {
+                HashSet<string> installed = ReadInstalledPackageIds();
                 foreach (string id in m_packageIds)
                 {
                     application.OnDetectPackageBegin(id);
-                    PackageState state = GetPackageState(id);
+                    PackageState state = installed.Contains(id) ? PackageState.Present : PackageState.Absent;
                     WriteLog("Engine", "Detected package " + id + ": " + state);
                     application.OnDetectPackageComplete(id, S_OK, state);
                 }
@@ -299,9 +300,10 @@ namespace BurnHost
             int hr = application.OnPlanBegin(m_packageIds.Count) == Result.Cancel ? E_INSTALLUSEREXIT : S_OK;
             if (hr == S_OK)
             {
+                HashSet<string> installed = ReadInstalledPackageIds();
                 foreach (string id in m_packageIds)
                 {
-                    PackageState state = GetPackageState(id);
+                    PackageState state = installed.Contains(id) ? PackageState.Present : PackageState.Absent;
                     RequestState requested = DefaultRequest(action, state);
                     application.OnPlanPackageBegin(id, ref requested);
                     ActionState execute = ExecuteAction(state, requested);
@@ -406,11 +408,10 @@ namespace BurnHost
         }
 
         // Installed packages are recorded in <CommonAppDataFolder>/Package Cache/<bundle id>/InstalledPackages.xml.
-        private PackageState GetPackageState(string id)
+        private HashSet<string> ReadInstalledPackageIds()
         {
             string installedPath = Path.Combine(m_cacheFolder, "InstalledPackages.xml");
-            bool installed = File.Exists(installedPath) && XDocument.Load(installedPath).Descendants().Any(e => (string)e.Attribute("Id") == id);
-            return installed ? PackageState.Present : PackageState.Absent;
+            return File.Exists(installedPath) ? new HashSet<string>(XDocument.Load(installedPath).Descendants().Select(e => (string)e.Attribute("Id")).Where(id => id != null)) : new HashSet<string>();
         }
 
         private void RunEngineThread()
