@@ -231,7 +231,7 @@ namespace BootstrapperUX
                 {
                         m_logger.Log(LogLevel.Verbose, $"OnDetectBegin: Installed={args.Installed}, PackageCount={args.PackageCount}, Result={args.Result}");
 
-                        if (Model.IsInstalled && (LaunchAction.Uninstall != Model.InstallAction))
+                        if (Model.IsInstalled && (LaunchAction.Uninstall != Model.InstallAction) && (LaunchAction.Help != Model.InstallAction))
                         {
                                 Model.InstallAction = LaunchAction.Repair;
                         }
@@ -1448,7 +1448,10 @@ namespace BootstrapperUX
                 }
                 public void RunOnUIThread(Action body)
                 {
-                        Dispatcher.Invoke(body);
+                        if (!Dispatcher.HasShutdownStarted)
+                        {
+                                Dispatcher.Invoke(body);
+                        }
                 }
                 protected IntPtr GetMainWindowHandle()
                 {

@@ -188,6 +188,12 @@ namespace BootstrapperUX.Tests
                 Assert.Equal(1, bundle.EngineWrapper.GetNumericVariable("Msi_ControlPanel_Install"));
                 Assert.Equal(0, bundle.EngineWrapper.GetNumericVariable("Exe_Tools_Install"));
                 Assert.False(bundle.EngineWrapper.NumericVariablesContains("Pre_Install_Install"));
+
+                // A silent uninstall keeps the selection: nothing is to be installed.
+                bundle.Model.InstallAction = LaunchAction.Uninstall;
+                bundle.Model.UpdatePackages();
+
+                Assert.Equal(0, bundle.EngineWrapper.GetNumericVariable("Inf_Graphics_Install"));
             }
         }
 

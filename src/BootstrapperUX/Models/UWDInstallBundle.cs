@@ -174,7 +174,7 @@ namespace BootstrapperUX.Models
         {
             if (BundleDefinition.SelectableFeatures.ContainsKey(package.Id))
             {
-                EngineWrapper.SetNumericVariable(package.Id + "_Install", BundleSettings.Features.Contains(package.Id) ? 1 : 0);
+                EngineWrapper.SetNumericVariable(package.Id + "_Install", (InstallAction != LaunchAction.Uninstall) && BundleSettings.Features.Contains(package.Id) ? 1 : 0);
             }
         }
 

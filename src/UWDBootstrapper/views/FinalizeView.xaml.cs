@@ -150,6 +150,7 @@ namespace BootstrapperUX.Views
             InstallResultMessageParagraph.Inlines.Clear();
             InstallResultMessageParagraph.Inlines.AddRange(inlineList);
 
+            viewModel.ErrorMessageVisibility = Visibility.Visible;
             viewModel.ResultMessageVisibility = Visibility.Visible;
         }
 

@@ -28,6 +28,9 @@ namespace BootstrapperUX.Views
             InitializeComponent();
             m_componentSelectionList = new List<UIElement>();
             ModifyMessageTextBlock.Text = viewModel.InstallerUIWindowViewModel.Model.GetLocalizedString("IDS_Modify_ComponentsSelection");
+            ModifyTitleLabel.Content = viewModel.InstallerUIWindowViewModel.Model.GetLocalizedString("IDS_Modify_Title");
+            BackButton.Content = viewModel.InstallerUIWindowViewModel.Model.GetLocalizedString("IDS_BootStrapper_Back");
+            CancelButton.Content = viewModel.InstallerUIWindowViewModel.Model.GetLocalizedString("IDS_BootStrapper_Cancel");
 
             if (viewModel.InstallerUIWindowViewModel.Model.IsElevated)
             {
