@@ -20,6 +20,7 @@ namespace BurnHost
     {
         private const int S_OK = 0;
         private const int E_MOREDATA = unchecked((int)0x800700EA);
+        private const int E_NOTIMPL = unchecked((int)0x80004001);
         private const int E_NOTFOUND = unchecked((int)0x80070490);
         private const int E_CANCELLED = unchecked((int)0x800704C7);
         private const int E_INSTALLUSEREXIT = unchecked((int)0x80070642);
@@ -33,12 +34,17 @@ namespace BurnHost
         private readonly Dictionary<string, long> m_numerics = new Dictionary<string, long>();
         private readonly Dictionary<string, long> m_versions = new Dictionary<string, long>();
         private readonly List<string> m_packageIds;
+        private readonly ILookup<string, string> m_msiFeatures;
+        private readonly HashSet<string> m_recordedPackages;
+        private readonly HashSet<string> m_msiPackages;
         private readonly string m_cacheFolder;
         private readonly string m_logFile;
         private readonly bool m_elevated;
         private readonly BlockingCollection<Action> m_queue = new BlockingCollection<Action>();
         private readonly ManualResetEvent m_quit = new ManualResetEvent(false);
-        private List<KeyValuePair<string, ActionState>> m_plan = new List<KeyValuePair<string, ActionState>>();
+        private readonly Dictionary<string, PackageState> m_detected = new Dictionary<string, PackageState>();
+        private List<PlannedPackage> m_plan = new List<PlannedPackage>();
+        private LaunchAction m_planAction;
 
         public BurnEngine(string bundleFolder, string logFile)
         {
@@ -50,6 +56,12 @@ namespace BurnHost
             XElement baData = File.Exists(baDataPath) ? XDocument.Load(baDataPath).Root : new XElement(BADataNamespace + "BootstrapperApplicationData");
             XElement bundle = baData.Element(BADataNamespace + "WixBundleProperties");
             m_packageIds = baData.Elements(BADataNamespace + "WixPackageProperties").Select(p => (string)p.Attribute("Package")).Where(id => id != null).ToList();
+            m_msiFeatures = baData.Elements(BADataNamespace + "WixPackageFeatureInfo").ToLookup(f => (string)f.Attribute("Package"), f => (string)f.Attribute("Feature"));
+
+            // What the bundle's utility package records in InstalledPackages.xml: the MSI packages, and the INF packages (those with an .inf payload).
+            m_msiPackages = new HashSet<string>(baData.Elements(BADataNamespace + "WixPackageProperties").Where(p => (string)p.Attribute("PackageType") == "Msi").Select(p => (string)p.Attribute("Package")));
+            m_recordedPackages = new HashSet<string>(baData.Elements(BADataNamespace + "WixPayloadProperties").Where(p => ((string)p.Attribute("Name") ?? string.Empty).EndsWith(".inf", StringComparison.OrdinalIgnoreCase)).Select(p => (string)p.Attribute("Package")));
+            m_recordedPackages.UnionWith(m_msiPackages);
 
             string bundleId = (string)bundle?.Attribute("Id") ?? Guid.NewGuid().ToString("B");
             string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
@@ -65,6 +77,7 @@ namespace BurnHost
             m_numerics["WixBundleInstalled"] = Directory.Exists(m_cacheFolder) ? 1 : 0;
             m_strings["WixBundleSourceProcessPath"] = Path.Combine(folder, "bundle.exe");
             m_strings["WixBundleSourceProcessFolder"] = folder;
+            m_strings["WixBundleOriginalSource"] = Path.Combine(folder, "bundle.exe");
             m_strings["WixBundleLog"] = m_logFile;
             m_strings["CommonAppDataFolder"] = commonAppData;
             m_elevated = IsElevated();
@@ -147,19 +160,14 @@ namespace BurnHost
 
         public int EscapeString(string wzIn, StringBuilder wzOut, ref int pcchOut)
         {
-            string value = Regex.Replace(wzIn ?? string.Empty, @"[\[\]]", m => "[\\" + m.Value + "]");
-            return CopyToBuilder(value, wzOut, ref pcchOut);
+            WriteLog("Engine", "EscapeString(" + wzIn + ") not supported.");
+            return E_NOTIMPL;
         }
 
         public void EvaluateCondition(string wzCondition, out bool pf)
         {
-            string name = (wzCondition ?? string.Empty).Trim();
-            lock (m_lock)
-            {
-                string text;
-                long number;
-                pf = (m_strings.TryGetValue(name, out text) && text.Length > 0) || (m_numerics.TryGetValue(name, out number) && number != 0) || (m_versions.TryGetValue(name, out number) && number != 0);
-            }
+            WriteLog("Engine", "EvaluateCondition(" + wzCondition + ") not supported.");
+            pf = false;
         }
 
         public void Log(LogLevel level, string wzMessage)
@@ -284,8 +292,17 @@ namespace BurnHost
                 foreach (string id in m_packageIds)
                 {
                     application.OnDetectPackageBegin(id);
-                    PackageState state = installed.Contains(id) ? PackageState.Present : PackageState.Absent;
+
+                    // The bundle's detect condition: <id>_Installed, which the BA sets in OnDetectPackageBegin.
+                    long detected;
+                    bool present = GetVariableNumeric(id + "_Installed", out detected) == S_OK ? detected != 0 : installed.Contains(id);
+                    PackageState state = present ? PackageState.Present : PackageState.Absent;
+                    m_detected[id] = state;
                     WriteLog("Engine", "Detected package " + id + ": " + state);
+                    foreach (string feature in m_msiFeatures[id])
+                    {
+                        application.OnDetectMsiFeature(id, feature, present ? FeatureState.Local : FeatureState.Absent);
+                    }
                     application.OnDetectPackageComplete(id, S_OK, state);
                 }
             }
@@ -295,25 +312,42 @@ namespace BurnHost
         private void RunPlan(LaunchAction action)
         {
             IBootstrapperApplication application = Application;
-            List<KeyValuePair<string, ActionState>> plan = new List<KeyValuePair<string, ActionState>>();
+            List<PlannedPackage> plan = new List<PlannedPackage>();
             WriteLog("Engine", "Plan begin: " + action);
             int hr = application.OnPlanBegin(m_packageIds.Count) == Result.Cancel ? E_INSTALLUSEREXIT : S_OK;
             if (hr == S_OK)
             {
-                HashSet<string> installed = ReadInstalledPackageIds();
-                foreach (string id in m_packageIds)
+                // As Burn does, an uninstall plans and executes the packages in reverse order.
+                foreach (string id in action == LaunchAction.Uninstall ? Enumerable.Reverse(m_packageIds) : m_packageIds)
                 {
-                    PackageState state = installed.Contains(id) ? PackageState.Present : PackageState.Absent;
+                    PackageState state;
+                    m_detected.TryGetValue(id, out state);
                     RequestState requested = DefaultRequest(action, state);
+
+                    // The bundle's install condition: <id>_Install, which the BA sets for its selectable features.
+                    long install;
+                    if (action != LaunchAction.Uninstall && GetVariableNumeric(id + "_Install", out install) == S_OK && install == 0)
+                    {
+                        requested = RequestState.Absent;
+                    }
+
                     application.OnPlanPackageBegin(id, ref requested);
                     ActionState execute = ExecuteAction(state, requested);
+                    PlannedPackage planned = new PlannedPackage { Id = id, State = state, Execute = execute };
+                    foreach (string feature in m_msiFeatures[id])
+                    {
+                        FeatureState featureState = (requested == RequestState.Present || requested == RequestState.Repair) ? FeatureState.Local : FeatureState.Absent;
+                        application.OnPlanMsiFeature(id, feature, ref featureState);
+                        planned.Features.Add(new KeyValuePair<string, FeatureState>(feature, featureState));
+                    }
                     ActionState rollback = execute == ActionState.Install ? ActionState.Uninstall : (execute == ActionState.Uninstall ? ActionState.Install : ActionState.None);
                     WriteLog("Engine", "Planned package " + id + ": state " + state + ", requested " + requested + ", execute " + execute);
                     application.OnPlanPackageComplete(id, S_OK, state, requested, execute, rollback);
-                    plan.Add(new KeyValuePair<string, ActionState>(id, execute));
+                    plan.Add(planned);
                 }
             }
-            m_plan = hr == S_OK ? plan : new List<KeyValuePair<string, ActionState>>();
+            m_plan = hr == S_OK ? plan : new List<PlannedPackage>();
+            m_planAction = action;
             application.OnPlanComplete(hr);
         }
 
@@ -325,21 +359,21 @@ namespace BurnHost
             int hr = application.OnApplyBegin() == Result.Cancel ? E_INSTALLUSEREXIT : S_OK;
             if (hr == S_OK)
             {
-                int count = m_plan.Count(p => p.Value != ActionState.None);
+                int count = m_plan.Count(p => p.Execute != ActionState.None);
                 int done = 0;
                 application.OnExecuteBegin(count);
-                foreach (KeyValuePair<string, ActionState> package in m_plan)
+                foreach (PlannedPackage package in m_plan)
                 {
-                    PrintPlannedPackage(package.Key, package.Value);
-                    if (package.Value == ActionState.None)
+                    PrintPlannedPackage(package);
+                    if (package.Execute == ActionState.None)
                     {
                         continue;
                     }
 
-                    application.OnExecutePackageBegin(package.Key, true);
+                    application.OnExecutePackageBegin(package.Id, true);
                     ++done;
-                    int packageHr = application.OnExecuteProgress(package.Key, 100, done * 100 / count) == Result.Cancel ? E_INSTALLUSEREXIT : S_OK;
-                    application.OnExecutePackageComplete(package.Key, packageHr, ApplyRestart.None, 0);
+                    int packageHr = application.OnExecuteProgress(package.Id, 100, done * 100 / count) == Result.Cancel ? E_INSTALLUSEREXIT : S_OK;
+                    application.OnExecutePackageComplete(package.Id, packageHr, ApplyRestart.None, 0);
                     if (packageHr != S_OK)
                     {
                         hr = packageHr;
@@ -348,15 +382,26 @@ namespace BurnHost
                 }
                 application.OnExecuteComplete(hr);
             }
+            if (hr == S_OK)
+            {
+                Register();
+            }
             WriteLog("Engine", "Apply complete: 0x" + hr.ToString("X8"));
             application.OnApplyComplete(hr, ApplyRestart.None);
         }
 
-        private void PrintPlannedPackage(string id, ActionState action)
+        private void PrintPlannedPackage(PlannedPackage package)
         {
-            string line = "BurnHost: package " + id + ": " + action;
+            string id = package.Id;
+            string line = "BurnHost: package " + id + ": " + package.Execute;
             Console.WriteLine(line);
             WriteLog("Engine", line);
+            foreach (KeyValuePair<string, FeatureState> feature in package.Features)
+            {
+                line = "BurnHost:     feature " + feature.Key + ": " + feature.Value;
+                Console.WriteLine(line);
+                WriteLog("Engine", line);
+            }
             foreach (string suffix in CommandSuffixes)
             {
                 string command;
@@ -384,7 +429,7 @@ namespace BurnHost
                 case LaunchAction.Repair:
                     return RequestState.Repair;
                 case LaunchAction.Modify:
-                    return state == PackageState.Present ? RequestState.Present : RequestState.None;
+                    return state == PackageState.Present ? RequestState.Present : RequestState.Absent;
                 default:
                     return RequestState.None;
             }
@@ -412,6 +457,35 @@ namespace BurnHost
         {
             string installedPath = Path.Combine(m_cacheFolder, "InstalledPackages.xml");
             return File.Exists(installedPath) ? new HashSet<string>(XDocument.Load(installedPath).Descendants().Select(e => (string)e.Attribute("Id")).Where(id => id != null)) : new HashSet<string>();
+        }
+
+        // Burn's registration after a successful Apply: the bundle's cache folder is kept, with the INF and MSI packages
+        // the plan leaves present in InstalledPackages.xml, and is removed by an uninstall.
+        private void Register()
+        {
+            if (m_planAction == LaunchAction.Uninstall)
+            {
+                if (Directory.Exists(m_cacheFolder))
+                {
+                    Directory.Delete(m_cacheFolder, true);
+                }
+                WriteLog("Engine", "Unregistered the bundle: removed " + m_cacheFolder);
+                return;
+            }
+
+            string version = GetText("WixBundleVersion");
+            XElement installedPackages = new XElement("InstalledPackages");
+            foreach (PlannedPackage package in m_plan.Where(p => m_recordedPackages.Contains(p.Id)))
+            {
+                bool present = package.Execute == ActionState.None ? package.State == PackageState.Present : package.Execute != ActionState.Uninstall;
+                if (present)
+                {
+                    installedPackages.Add(new XElement(m_msiPackages.Contains(package.Id) ? "MSIPackage" : "INFPackage", new XAttribute("Id", package.Id), new XAttribute("Version", version)));
+                }
+            }
+            Directory.CreateDirectory(m_cacheFolder);
+            new XDocument(installedPackages).Save(Path.Combine(m_cacheFolder, "InstalledPackages.xml"));
+            WriteLog("Engine", "Registered the bundle in " + m_cacheFolder);
         }
 
         private void RunEngineThread()
@@ -502,5 +576,13 @@ namespace BurnHost
                 return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
             }
         }
+    }
+
+    internal class PlannedPackage
+    {
+        public string Id;
+        public PackageState State;
+        public ActionState Execute;
+        public List<KeyValuePair<string, FeatureState>> Features = new List<KeyValuePair<string, FeatureState>>();
     }
 }
