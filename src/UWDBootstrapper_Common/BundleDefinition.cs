@@ -84,12 +84,10 @@ namespace UWDBootstrapper_Common
 
 	public interface IInstallationModeFeature
 	{
-		string Id { get; set; }
 	}
 
 	public class InstallationModeFeature : IInstallationModeFeature
 	{
-		public string Id { get; set; }
 	}
 
 	public class InstallationModeFeatureMsi : InstallationModeFeature

@@ -1,4 +1,3 @@
-using System;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
 namespace UWDBootstrapper_Common
@@ -8,11 +7,6 @@ namespace UWDBootstrapper_Common
 		LaunchAction GetAction();
 		string[] GetCommandLineArgs();
 		Display GetDisplay();
-		string GetLayoutDirectory();
-		bool GetPassthrough();
 		RelationType GetRelation();
-		Restart GetRestart();
-		ResumeType GetResume();
-		IntPtr GetSplashScreen();
 	}
 }

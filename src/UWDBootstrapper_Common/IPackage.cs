@@ -4,22 +4,17 @@ namespace UWDBootstrapper_Common
 {
 	public interface IPackage
 	{
-		string Description { get; set; }
-		bool DisplayInternalUI { get; set; }
 		string DisplayName { get; set; }
 		string Id { get; set; }
 		bool Installable { get; set; }
 		bool IsInstalled { get; set; }
-		string LogPathVariable { get; set; }
 		List<IPayload> Payloads { get; set; }
 		PackagePlanAction PlanAction { get; set; }
 		PackageInstallResult Result { get; set; }
-		string Version { get; set; }
 	}
 
 	public interface IPayload
 	{
 		string Name { get; set; }
-		string Package { get; set; }
 	}
 }

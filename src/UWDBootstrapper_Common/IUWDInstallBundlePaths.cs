@@ -11,6 +11,5 @@ namespace UWDBootstrapper_Common
 		string ModulePath { get; }
 		string PackagesCacheFilePath { get; }
 		string SettingsPath { get; }
-		string StartupPath { get; }
 	}
 }

@@ -26,8 +26,8 @@ namespace BootstrapperUX.Tests
             BurnEngine = new BurnEngine(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(Folder, "bundle.log"));
             Engine engine = (Engine)typeof(Engine).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance).Single().Invoke(new object[] { BurnEngine });
             EngineWrapper = new EngineWrapper(engine);
-            EngineWrapper.SetStringVariable("WixBundleSourceProcessFolder", Folder);
-            EngineWrapper.SetStringVariable("CommonAppDataFolder", Folder);
+            EngineWrapper.SetStringVariable("WixBundleSourceProcessFolder", Folder, false);
+            EngineWrapper.SetStringVariable("CommonAppDataFolder", Folder, false);
             File.WriteAllText(Path.Combine(Folder, "setup.xml"), setupXml ?? SampleSetupXml);
 
             // The switches UWDBootstrapper.ParseCMD registers.

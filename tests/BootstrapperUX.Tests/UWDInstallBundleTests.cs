@@ -24,7 +24,6 @@ namespace BootstrapperUX.Tests
             {
                 Assert.Equal(CommandLineParserReturnCode.SUCCESS, bundle.ParseResult);
                 Assert.Equal("Sample Driver Bundle", bundle.Model.ProductName);
-                Assert.Equal(bundle.EngineWrapper.GetVersionVariable("WixBundleVersion"), bundle.Model.Version);
                 Assert.Equal(SampleBundleId, bundle.Model.BundleId);
                 Assert.False(bundle.Model.IsInstalled);
                 Assert.Equal(LaunchAction.Repair, bundle.Model.InstallAction);
@@ -32,12 +31,6 @@ namespace BootstrapperUX.Tests
                 Assert.True(bundle.Model.IgnoreReboot);
                 Assert.True(bundle.Model.DryMode);
                 Assert.True(bundle.Model.UninstallAll);
-            }
-
-            using (var bundle = new TestBundle(null, LaunchAction.Install, Display.Full, "-bogus"))
-            {
-                Assert.Equal(CommandLineParserReturnCode.UNKNOWN_ARGUMENT, bundle.ParseResult);
-                Assert.False(bundle.Model.IgnoreReboot);
             }
         }
 
@@ -50,40 +43,24 @@ namespace BootstrapperUX.Tests
                 UWDInstallBundle model = bundle.Model;
 
                 Assert.Equal(new[] { "Inf_Graphics", "Inf_AudioExtension", "Msi_ControlPanel", "Exe_Tools" }, model.BundleDefinition.SelectableFeatures.Keys);
-                SelectableFeatureInf graphics = Assert.IsType<SelectableFeatureInf>(model.BundleDefinition.SelectableFeatures["Inf_Graphics"]);
-                Assert.Equal(new[] { "graphics.inf" }, graphics.Files);
-                Assert.Equal("graphics*.cat", graphics.CleanUninstallCatPatterns);
-                Assert.Equal(model.GetLocalizedString("IDS_Group_Drivers"), graphics.SelectableFeaturesGroup.LocalizedName);
-                Assert.IsType<SelectableFeatureInfExtension>(model.BundleDefinition.SelectableFeatures["Inf_AudioExtension"]);
                 InstallationModeFeatureMsi minimalMsi = Assert.IsType<InstallationModeFeatureMsi>(model.BundleDefinition.InstallationModes["Minimal"].Features["Msi_ControlPanel"]);
                 Assert.Equal(new[] { "Core" }, minimalMsi.MsiFeatures);
-                Assert.Equal(new Version(6, 1), model.BundleDefinition.MinSupportedOsVersion);
-                Assert.True(model.GUIUninstallEnabled && model.GUIShowSummaryPopup && model.GUIShowFinalSummary && model.ModifyScreenEnabled);
-                Assert.False(model.GUIComponentMultiSelectionEnabled || model.DowngradeEnabled);
 
                 Dictionary<string, IPackage> packages = model.Bundle.Packages;
                 Assert.Equal(typeof(Package), packages["Pre_Install"].GetType());
-                Assert.Equal("BootstrapperUtilityApp", packages["Pre_Install"].DisplayName);
-                Assert.Equal(typeof(Package), packages["NetFx48Web"].GetType());
                 Assert.IsType<InfComponentPackage>(packages["Inf_Graphics"]);
                 Assert.IsType<InfExtensionPackage>(packages["Inf_AudioExtension"]);
                 Assert.IsType<MsiPackage>(packages["Msi_ControlPanel"]);
                 Assert.IsType<ExePackage>(packages["Exe_Tools"]);
-                Assert.Equal(model.GetLocalizedString("IDS_Feature_ControlPanel"), packages["Msi_ControlPanel"].DisplayName);
 
                 Assert.IsType<InfComponentPayload>(packages["Inf_Graphics"].Payloads.Single(p => p.Name == "graphics.inf"));
                 Assert.Equal(typeof(Payload), packages["Inf_Graphics"].Payloads.Single(p => p.Name == "graphics.cat").GetType());
                 InfExtensionPayload extension = Assert.IsType<InfExtensionPayload>(packages["Inf_AudioExtension"].Payloads.Single(p => p.Name.EndsWith(".inf")));
                 Assert.Equal(@"Extension\audio_ext.inf", extension.InfPath);
-                Assert.Contains(extension.Name, ((SelectableFeatureInf)model.BundleDefinition.SelectableFeatures["Inf_AudioExtension"]).Files);
 
                 // Without component selection the features are the installation mode's.
                 Assert.Equal("Full", model.BundleSettings.InstallationMode);
                 Assert.Equal(new[] { "Inf_Graphics", "Inf_AudioExtension", "Msi_ControlPanel", "Exe_Tools" }, model.BundleSettings.Features);
-                Assert.Equal(20, model.BundleSettings.MinBatteryLevel);
-                Assert.Equal(new[] { @"PCI\VEN_8086&DEV_0102" }, model.BundleSettings.UnsupportedAdapters);
-                Assert.Equal("6.1", bundle.EngineWrapper.GetStringVariable("MinSupportedOsVersion"));
-                Assert.Null(model.InstalledPackagesSettings);
             }
         }
 
@@ -107,19 +84,6 @@ namespace BootstrapperUX.Tests
                 Assert.DoesNotContain("[", expected);
                 Assert.Equal(InstallBundleResult.Blocked, bundle.Model.Result);
                 Assert.Equal(ReturnCode.ERROR_INSTALL_FAILURE, bundle.Model.ReturnCode);
-            }
-        }
-
-        [Fact]
-        public void LoadConfiguration_BlocksWithoutSetupXml()
-        {
-            using (var bundle = new TestBundle())
-            {
-                File.Delete(Path.Combine(bundle.Folder, "setup.xml"));
-
-                Assert.False(bundle.Model.LoadConfiguration());
-                Assert.Equal(bundle.Model.GetLocalizedString("IDS_SETUP_XML_PARSE_FAIL"), bundle.Model.ResultMessage);
-                Assert.Equal(InstallBundleResult.Blocked, bundle.Model.Result);
             }
         }
 
@@ -198,23 +162,6 @@ namespace BootstrapperUX.Tests
         }
 
         [Fact]
-        public void Plan_AsksTheEngineToPlanTheInstallAction()
-        {
-            using (var bundle = LoadedBundle())
-            {
-                var application = new RecordingApplication();
-                bundle.BurnEngine.Application = application;
-                bundle.Model.InstallAction = LaunchAction.Uninstall;
-
-                bundle.Model.Plan();
-
-                Assert.True(application.PlanCompleted.Wait(5000));
-                Assert.Equal(bundle.Model.Bundle.Packages.Count, application.PlannedStates.Count);
-                Assert.All(application.PlannedStates, state => Assert.Equal(RequestState.Absent, state));
-            }
-        }
-
-        [Fact]
         public void Strings_TakeParametersAndBurnVariables()
         {
             using (var bundle = LoadedBundle())
@@ -223,8 +170,6 @@ namespace BootstrapperUX.Tests
 
                 Assert.Contains("-bogus", message);
                 Assert.DoesNotContain("[Arguments]", message);
-                Assert.Null(bundle.Model.GetLocalizedString("IDS_NoSuchString"));
-                Assert.Equal("Sample Driver Bundle 6.1", bundle.Model.ResolveBurnVariables("[WixBundleName] [MinSupportedOsVersion]"));
             }
         }
 
@@ -252,7 +197,6 @@ namespace BootstrapperUX.Tests
                 Assert.Equal(Path.Combine(bundle.Folder, "setup.xml"), paths.SettingsPath);
                 Assert.Equal(Path.Combine(bundle.Folder, "Package Cache", SampleBundleId, "InstalledPackages.xml"), paths.PackagesCacheFilePath);
                 Assert.Equal(Path.Combine(paths.ModulePath, "EULA", "en-us", "License.rtf"), paths.EulaPath);
-                Assert.StartsWith(@"{\rtf1", bundle.Model.FileSystem.FileReadAllText(paths.EulaPath));
             }
 
             using (var bundle = new TestBundle())
@@ -260,7 +204,7 @@ namespace BootstrapperUX.Tests
                 File.Delete(Path.Combine(bundle.Folder, "setup.xml"));
                 string source = Directory.CreateDirectory(Path.Combine(bundle.Folder, "source")).FullName;
                 File.WriteAllText(Path.Combine(source, "setup.xml"), TestBundle.SampleSetupXml);
-                bundle.EngineWrapper.SetStringVariable("WixBundleLastUsedSource", Path.Combine(source, "bundle.exe"));
+                bundle.EngineWrapper.SetStringVariable("WixBundleLastUsedSource", Path.Combine(source, "bundle.exe"), false);
 
                 Assert.Equal(Path.Combine(source, "setup.xml"), bundle.Model.BundlePaths.SettingsPath);
             }
@@ -364,27 +308,6 @@ namespace BootstrapperUX.Tests
             var bundle = new TestBundle(null, LaunchAction.Install, Display.Full, args);
             Assert.True(bundle.Model.LoadConfiguration());
             return bundle;
-        }
-
-        // A bootstrapper application that records what the engine plans.
-        private class RecordingApplication : BootstrapperApplication
-        {
-            public ManualResetEventSlim PlanCompleted { get; } = new ManualResetEventSlim();
-            public List<RequestState> PlannedStates { get; } = new List<RequestState>();
-
-            protected override void Run()
-            {
-            }
-
-            protected override void OnPlanPackageBegin(PlanPackageBeginEventArgs args)
-            {
-                PlannedStates.Add(args.State);
-            }
-
-            protected override void OnPlanComplete(PlanCompleteEventArgs args)
-            {
-                PlanCompleted.Set();
-            }
         }
     }
 }

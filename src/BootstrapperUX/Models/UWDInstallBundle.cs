@@ -426,7 +426,6 @@ namespace BootstrapperUX.Models
                         modeFeature = msiModeFeature;
                     }
 
-                    modeFeature.Id = featureId;
                     mode.Features.Add(featureId, modeFeature);
                 }
 

@@ -155,7 +155,7 @@ namespace BootstrapperUX.Models
             m_engine.SecureStringVariables[variable] = value;
         }
 
-        public void SetStringVariable(string variable, string value, bool escapeSquareBrackets = false)
+        public void SetStringVariable(string variable, string value, bool escapeSquareBrackets)
         {
             if (escapeSquareBrackets)
             {

@@ -25,12 +25,12 @@ namespace CommonUtils.OsCommandLine
 
         public void AddSwitch(string name, string pattern, string description)
         {
-            AddOption(name, pattern, description, false);
+            AddOption(name, pattern, false);
         }
 
         public void AddValue(string name, string pattern, string description)
         {
-            AddOption(name, pattern, description, true);
+            AddOption(name, pattern, true);
         }
 
         public CommandLineParserReturnCode Parse(string[] args)
@@ -99,7 +99,7 @@ namespace CommonUtils.OsCommandLine
             return null;
         }
 
-        private void AddOption(string name, string pattern, string description, bool isValue)
+        private void AddOption(string name, string pattern, bool isValue)
         {
             if (string.IsNullOrEmpty(name))
             {
@@ -122,7 +122,7 @@ namespace CommonUtils.OsCommandLine
                     spellings.Add(trimmed);
                 }
             }
-            m_options.Add(new Option(name, spellings, description, isValue));
+            m_options.Add(new Option(name, spellings, isValue));
         }
 
         private static string StripPrefix(string arg)
@@ -157,19 +157,16 @@ namespace CommonUtils.OsCommandLine
 
         private sealed class Option
         {
-            public Option(string name, List<string> spellings, string description, bool isValue)
+            public Option(string name, List<string> spellings, bool isValue)
             {
                 Name = name;
                 Spellings = spellings;
-                Description = description;
                 IsValue = isValue;
             }
 
             public string Name { get; }
 
             public List<string> Spellings { get; }
-
-            public string Description { get; }
 
             public bool IsValue { get; }
         }

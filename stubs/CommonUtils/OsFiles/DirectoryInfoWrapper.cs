@@ -3,8 +3,5 @@ namespace CommonUtils.OsFiles
 {
     public class DirectoryInfoWrapper
     {
-        public DirectoryInfoWrapper()
-        {
-        }
     }
 }

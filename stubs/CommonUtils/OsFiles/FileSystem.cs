@@ -6,11 +6,8 @@ namespace CommonUtils.OsFiles
 {
     public class FileSystem : IFileSystem
     {
-        private readonly DirectoryInfoWrapper m_directoryInfoWrapper;
-
         public FileSystem(DirectoryInfoWrapper directoryInfoWrapper)
         {
-            m_directoryInfoWrapper = directoryInfoWrapper;
         }
 
         public string FileReadAllText(string path)
