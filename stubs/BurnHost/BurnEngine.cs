@@ -393,14 +393,10 @@ namespace BurnHost
         private void PrintPlannedPackage(PlannedPackage package)
         {
             string id = package.Id;
-            string line = "BurnHost: package " + id + ": " + package.Execute;
-            Console.WriteLine(line);
-            WriteLog("Engine", line);
+            PrintLine("BurnHost: package " + id + ": " + package.Execute);
             foreach (KeyValuePair<string, FeatureState> feature in package.Features)
             {
-                line = "BurnHost:     feature " + feature.Key + ": " + feature.Value;
-                Console.WriteLine(line);
-                WriteLog("Engine", line);
+                PrintLine("BurnHost:     feature " + feature.Key + ": " + feature.Value);
             }
             foreach (string suffix in CommandSuffixes)
             {
@@ -411,11 +407,15 @@ namespace BurnHost
                 }
                 if (command != null)
                 {
-                    line = "BurnHost:     " + id + suffix + " = " + command;
-                    Console.WriteLine(line);
-                    WriteLog("Engine", line);
+                    PrintLine("BurnHost:     " + id + suffix + " = " + command);
                 }
             }
+        }
+
+        private void PrintLine(string line)
+        {
+            Console.WriteLine(line);
+            WriteLog("Engine", line);
         }
 
         private static RequestState DefaultRequest(LaunchAction action, PackageState state)
