@@ -243,7 +243,11 @@ namespace BootstrapperUX
 
                         if (0 != args.Status)
                         {
+                                Model.ReturnCode = ReturnCode.ERROR_INSTALL_FAILURE;
                                 Model.Result = InstallBundleResult.Failed;
+
+                                // close the UI
+                                Dispatcher.InvokeShutdown();
                                 return;
                         }
 
@@ -866,7 +870,15 @@ namespace BootstrapperUX
 
                         if (0 != args.Status)
                         {
+                                Model.ReturnCode = ReturnCode.ERROR_INSTALL_FAILURE;
                                 Model.Result = InstallBundleResult.Failed;
+                                Model.State = InstallBundleState.Applied;
+
+                                if (Display.Full != Model.Display)
+                                {
+                                        // close the UI
+                                        Dispatcher.InvokeShutdown();
+                                }
                                 return;
                         }
 
@@ -1494,6 +1506,7 @@ namespace BootstrapperUX
                         if (!success)
                         {
                                 m_mutexWrapper.Dispose();
+                                m_mutexWrapper = null;
                         }
                         return success;
                 }

@@ -170,6 +170,9 @@ namespace BootstrapperUX.Tests
 
                 Assert.Contains("-bogus", message);
                 Assert.DoesNotContain("[Arguments]", message);
+
+                bundle.EngineWrapper.SetStringVariable("Arguments", "[a] [b]\n[c]", true);
+                Assert.Equal("[a] [b]\n[c]", bundle.EngineWrapper.FormatString(bundle.EngineWrapper.GetStringVariable("Arguments")));
             }
         }
 

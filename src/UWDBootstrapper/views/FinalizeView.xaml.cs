@@ -165,7 +165,7 @@ namespace BootstrapperUX.Views
             viewModel.InstallerUIWindowViewModel.Model.Logger.Log(LogLevel.Info, $"{nameof(LogFolderLink_RequestNavigate)}()");
             try
             {
-                var arg = "/select," + e.Uri.ToString();
+                var arg = "/select,\"" + e.Uri.LocalPath + "\"";
                 Process.Start("explorer.exe", arg);
             }
             catch (Exception ex)

@@ -33,8 +33,8 @@ namespace BootstrapperUX.Models
             {
                 case CommonUtils.OsDebugLog.LogLevel.Debug: wixLevel = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Debug; break;
                 case CommonUtils.OsDebugLog.LogLevel.Error: wixLevel = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Error; break;
-                case CommonUtils.OsDebugLog.LogLevel.Verbose: wixLevel = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Standard; break;
-                case CommonUtils.OsDebugLog.LogLevel.Warning: wixLevel = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Verbose; break;
+                case CommonUtils.OsDebugLog.LogLevel.Verbose: wixLevel = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Verbose; break;
+                case CommonUtils.OsDebugLog.LogLevel.Warning: wixLevel = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.Standard; break;
                 default: wixLevel = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LogLevel.None; break;
             }
             EngineWrapper.Log(wixLevel, msg);

@@ -159,7 +159,7 @@ namespace BootstrapperUX.Models
         {
             if (escapeSquareBrackets)
             {
-                Regex regex = new Regex(@"\[.+\]");
+                Regex regex = new Regex(@"\[.+?\]", RegexOptions.RightToLeft);
                 foreach (Match match in regex.Matches(value))
                 {
                     int index = match.Index + match.Value.IndexOf(']');
