@@ -430,19 +430,19 @@ namespace BootstrapperUX
                                                         string installedPackagesSettingsFilePath = Path.Combine(Model.BundlePaths.CachePath, relatedBundle.Id, "InstalledPackages.xml");
                                                         if (File.Exists(installedPackagesSettingsFilePath))
                                                         {
-                                                                relatedBundle.PacakgesSettings = new InstalledPackagesSettings(Model.XmlDocumentWrapperProvider.GetXmlDocumentWrapper());
-                                                                relatedBundle.PacakgesSettings.Load(installedPackagesSettingsFilePath);
+                                                                relatedBundle.PackagesSettings = new InstalledPackagesSettings(Model.XmlDocumentWrapperProvider.GetXmlDocumentWrapper());
+                                                                relatedBundle.PackagesSettings.Load(installedPackagesSettingsFilePath);
                                                         }
                                                         else
                                                         {
                                                                 m_logger.Log(LogLevel.Information, "Related bundle packages settings file doesn't exist");
-                                                                relatedBundle.PacakgesSettings = null;
+                                                                relatedBundle.PackagesSettings = null;
                                                         }
                                                 }
                                                 catch (Exception ex)
                                                 {
                                                         m_logger.Log(LogLevel.Information, "Failed to parse packages settings: " + ex.Message);
-                                                        relatedBundle.PacakgesSettings = null;
+                                                        relatedBundle.PackagesSettings = null;
                                                 }
                                         }
                                 }
@@ -1056,12 +1056,12 @@ namespace BootstrapperUX
                                                                                 throw new ArgumentNullException("relatedBundle");
                                                                         }
 
-                                                                        if (relatedBundle.PacakgesSettings == null)
+                                                                        if (relatedBundle.PackagesSettings == null)
                                                                         {
                                                                                 package.PlanAction = PackagePlanAction.Install;
                                                                         }
-                                                                        else if ((package is InfPackage && relatedBundle.PacakgesSettings.InstalledINFPackages.ContainsKey(args.PackageId)) ||
-                                                                                (package is MsiPackage && relatedBundle.PacakgesSettings.InstalledMSIPackages.ContainsKey(args.PackageId)))
+                                                                        else if ((package is InfPackage && relatedBundle.PackagesSettings.InstalledINFPackages.ContainsKey(args.PackageId)) ||
+                                                                                (package is MsiPackage && relatedBundle.PackagesSettings.InstalledMSIPackages.ContainsKey(args.PackageId)))
                                                                         {
                                                                                 package.PlanAction = PackagePlanAction.Upgrade;
                                                                                 break;

@@ -32,6 +32,6 @@ namespace BootstrapperUX.Models
         {
         }
 
-        public UWDBootstrapper_Common.InstalledPackages.InstalledPackagesSettings PacakgesSettings { get; set; }
+        public UWDBootstrapper_Common.InstalledPackages.InstalledPackagesSettings PackagesSettings { get; set; }
     }
 }
