@@ -588,7 +588,7 @@ namespace BootstrapperUX
                                 if (args.Restart == ApplyRestart.RestartRequired)
                                 {
                                         Model.RebootRequired = true;
-                                        package.Result = PackageInstallResult.Waiting;
+                                        package.Result = PackageInstallResult.SuccessRebootRequired;
                                 }
                                 else if (args.Status == 0)
                                 {

@@ -5,24 +5,19 @@ namespace UWDBootstrapper_Common
 		Idle,
 		Prompt,
 		Embedded,
-		ReadyForApply = Embedded,
 		Planning,
 		Ready,
 		Planned,
 		Installing,
-		InProgress = Installing,
 		Applied,
-		Cancelled,
-		Cancel = Cancelled
+		Cancelled
 	}
 
 	public enum InstallBundleResult
 	{
 		None,
 		Success,
-		OK = Success,
 		Failed,
-		Fail = Failed,
 		Cancel,
 		Blocked,
 		Help
@@ -33,7 +28,6 @@ namespace UWDBootstrapper_Common
 		None,
 		Success,
 		SuccessRebootRequired,
-		Waiting = SuccessRebootRequired,
 		Failed
 	}
 
@@ -61,11 +55,6 @@ namespace UWDBootstrapper_Common
 		ERROR_NEWER_VERSION_INSTALLED = 1638,
 		ERROR_INVALID_COMMANDLINE = 1639,
 		REBOOT_NEEDED = 3010
-	}
-
-	public static class WindowsCallbackReturnCode
-	{
-		public const ReturnCode RebootRequired = ReturnCode.REBOOT_NEEDED;
 	}
 
 	public enum NotificationImages

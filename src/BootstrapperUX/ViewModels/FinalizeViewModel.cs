@@ -98,7 +98,7 @@ namespace BootstrapperUX.ViewModels
         {
             // When the ReturnCode is 3010 ("A reboot is required for the install to complete."),
             // ask the user whether to reboot now.
-            if (InstallerUIWindowViewModel.Model.ReturnCode == WindowsCallbackReturnCode.RebootRequired)
+            if (InstallerUIWindowViewModel.Model.ReturnCode == ReturnCode.REBOOT_NEEDED)
             {
                 var notificationPopup = InstallerUIWindowViewModel.Model.NotificationPopupProvider.GetNotificationPopup(InstallerUIWindowViewModel.Model, InstallerUIWindowViewModel.Model.GetLocalizedString("IDS_ConfirmReboot"), NotificationImages.Question, NotificationButtons.YesNo);
                 notificationPopup.ShowDialog();

@@ -165,7 +165,7 @@ namespace BootstrapperUX.ViewModels
         /// </summary>
         public void Cancel()
         {
-            if (this.Model.State == InstallBundleState.InProgress)
+            if (this.Model.State == InstallBundleState.Installing)
             {
                 string cancelConfirm = this.Model.GetLocalizedString("IDS_Progress_CancelConfirm");
                 cancelConfirm = cancelConfirm != null ? this.Model.ResolveBurnVariables(cancelConfirm) : cancelConfirm;
@@ -348,7 +348,7 @@ namespace BootstrapperUX.ViewModels
                             this.SwitchCurrentView(this.FinalizeView);
                             switch (this.Model.Result)
                             {
-                                case InstallBundleResult.OK:
+                                case InstallBundleResult.Success:
                                     {
                                         switch (this.Model.InstallAction)
                                         {
@@ -392,7 +392,7 @@ namespace BootstrapperUX.ViewModels
                                 case InstallBundleResult.Cancel:
                                     this.TitleLabel = this.Model.GetLocalizedString("IDS_BootStrapper_FinalizeCancelled");
                                     break;
-                                case InstallBundleResult.Fail:
+                                case InstallBundleResult.Failed:
                                     {
                                         switch (this.Model.InstallAction)
                                         {
@@ -438,7 +438,7 @@ namespace BootstrapperUX.ViewModels
                                     break;
                             }
                         }
-                        else if (this.Model.State == InstallBundleState.Cancel)
+                        else if (this.Model.State == InstallBundleState.Cancelled)
                         {
 #pragma warning disable CA1304 // Specify CultureInfo
                             progressViewModel.ProgressMessage = this.Model.GetLocalizedString("IDS_ProgressVerb_Cancelling");
@@ -448,7 +448,7 @@ namespace BootstrapperUX.ViewModels
                         {
                             this.ShowSummaryPopup();
                         }
-                        else if(this.Model.State == InstallBundleState.ReadyForApply)
+                        else if(this.Model.State == InstallBundleState.Embedded)
                         {
                             this.SwitchCurrentView(this.ProgressView);
                             this.Model.Plan();
