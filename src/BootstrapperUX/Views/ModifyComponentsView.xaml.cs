@@ -51,7 +51,7 @@ namespace BootstrapperUX.Views
             }
 
             viewModel.InitSelectedFeatures();
-            ISelectableFeature[] featureList = viewModel.InstallerUIWindowViewModel.Model.BundleDefinition.SelectableFeatures.Select((Func<KeyValuePair<string, ISelectableFeature>, ISelectableFeature>)(x => x.Value)).ToArray();
+            ISelectableFeature[] featureList = viewModel.InstallerUIWindowViewModel.Model.BundleDefinition.SelectableFeatures.Select(x => x.Value).ToArray();
 
             BuildComponentMultiSelectionList(featureList);
 
@@ -61,7 +61,7 @@ namespace BootstrapperUX.Views
         private void BuildComponentMultiSelectionList(ISelectableFeature[] featureList)
         {
             Thickness checkBoxComponentMargin = FIRST_CHECKBOX_COMPONENT_MARGIN;
-            var featureListLen = 0;
+            var featureIndex = 0;
 
             var viewModel = this.DataContext as ModifyComponentsViewModel;
             if (viewModel == null)
@@ -71,29 +71,29 @@ namespace BootstrapperUX.Views
 
             ClearComponentsList();
 
-            foreach (var iSelectableFeature in featureList)
+            foreach (var selectableFeature in featureList)
             {
                 var checkBox = new CheckBox();
-                checkBox.Name = $"{iSelectableFeature.Id}_Checkbox";
-                checkBox.Content = iSelectableFeature.LocalizedName;
+                checkBox.Name = $"{selectableFeature.Id}_Checkbox";
+                checkBox.Content = selectableFeature.LocalizedName;
                 checkBox.HorizontalAlignment = HorizontalAlignment.Left;
                 checkBox.VerticalAlignment = VerticalAlignment.Top;
                 checkBox.Margin = checkBoxComponentMargin;
-                checkBox.FontSize = 14;
-                checkBox.ToolTip = iSelectableFeature.LocalizedDescription;
+                checkBox.FontSize = COMPONENTS_FONT_SIZE;
+                checkBox.ToolTip = selectableFeature.LocalizedDescription;
 
-                checkBoxComponentMargin.Top += 25;
+                checkBoxComponentMargin.Top += COMPONENTS_CHECKBOX_TOP_MARGIN_SPACE;
 
                 Binding b = new Binding();
                 b.Source = viewModel.CheckedFeaturesCollection;
-                b.Path = new PropertyPath(string.Format("[{0}]", featureListLen));
+                b.Path = new PropertyPath(string.Format("[{0}]", featureIndex));
 
                 BindingOperations.SetBinding(checkBox, ToggleButton.IsCheckedProperty, b);
 
                 m_componentSelectionList.Add(checkBox);
                 ModifyComponentsPanelGrid.Children.Add(checkBox);
 
-                featureListLen++;
+                featureIndex++;
             }
         }
 

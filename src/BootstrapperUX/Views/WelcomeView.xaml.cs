@@ -68,12 +68,12 @@ namespace BootstrapperUX.Views
 
             if (welcomeViewModel.InstallerUIWindowViewModel.Model.GUIComponentMultiSelectionEnabled)
             {
-                var selectableFeaturesList = (welcomeViewModel.InstallerUIWindowViewModel.Model.BundleDefinition.SelectableFeatures.Select(x => x.Value)).ToArray();
+                var selectableFeaturesList = welcomeViewModel.InstallerUIWindowViewModel.Model.BundleDefinition.SelectableFeatures.Select(x => x.Value).ToArray();
                 BuildComponentMultiSelectionList(selectableFeaturesList);
             }
 			else
 			{
-                var packagesToBeInstalledNames = new HashSet<ISelectableFeature>();
+                var featuresToBeInstalled = new HashSet<ISelectableFeature>();
                 foreach (KeyValuePair<string, IPackage> package in welcomeViewModel.InstallerUIWindowViewModel.Model.Bundle.Packages)
                 {
                     if (package.Value.Installable)
@@ -82,12 +82,12 @@ namespace BootstrapperUX.Views
                         {
                             if (welcomeViewModel.InstallerUIWindowViewModel.Model.BundleSettings.Features.Contains(package.Key) && welcomeViewModel.InstallerUIWindowViewModel.Model.BundleDefinition.SelectableFeatures.ContainsKey(package.Key) && welcomeViewModel.InstallerUIWindowViewModel.Model.EngineWrapper.GetNumericVariable(package.Key + "_Install") == 1)
                             {
-                                packagesToBeInstalledNames.Add(welcomeViewModel.InstallerUIWindowViewModel.Model.BundleDefinition.SelectableFeatures[package.Key]);
+                                featuresToBeInstalled.Add(welcomeViewModel.InstallerUIWindowViewModel.Model.BundleDefinition.SelectableFeatures[package.Key]);
                             }
                         }
                     }
                 }
-                BuildComponentsList(packagesToBeInstalledNames);
+                BuildComponentsList(featuresToBeInstalled);
             }
 
             base.OnRender(drawingContext);
@@ -146,11 +146,11 @@ namespace BootstrapperUX.Views
                     }
 
                     addedSelectableFeaturesGroups.Add(feature.SelectableFeaturesGroup.Id, feature.SelectableFeaturesGroup);
-                    tb = BuildComponentTextBox(feature.SelectableFeaturesGroup.Id, feature.SelectableFeaturesGroup.LocalizedName, feature.SelectableFeaturesGroup.LocalizedDescription, textBlockMargin);
+                    tb = BuildComponentTextBlock(feature.SelectableFeaturesGroup.Id, feature.SelectableFeaturesGroup.LocalizedName, feature.SelectableFeaturesGroup.LocalizedDescription, textBlockMargin);
                 }
                 else
                 {
-                    tb = BuildComponentTextBox(feature.Id, feature.LocalizedName, feature.LocalizedDescription, textBlockMargin);
+                    tb = BuildComponentTextBlock(feature.Id, feature.LocalizedName, feature.LocalizedDescription, textBlockMargin);
                 }
 
                 textBlockMargin.Top += COMPONENTS_TEXTBLOCK_TOP_MARGIN_SPACE;
@@ -160,7 +160,7 @@ namespace BootstrapperUX.Views
             }
         }
 
-		private TextBlock BuildComponentTextBox(string id, string localizedName, string localizedDescription, Thickness margin)
+		private TextBlock BuildComponentTextBlock(string id, string localizedName, string localizedDescription, Thickness margin)
 		{
             var tb = new TextBlock();
             tb.Name = id + "_Label";
