@@ -408,7 +408,6 @@ namespace BootstrapperUX
 
                         try
                         {
-                                Version version = args.Version;
                                 RelatedBundle relatedBundle = new RelatedBundle();
                                 relatedBundle.Id = args.ProductCode;
                                 relatedBundle.Version = args.Version.ToString();
@@ -416,7 +415,7 @@ namespace BootstrapperUX
 
                                 if (Model.InstallAction != LaunchAction.Uninstall)
                                 {
-                                        if (!Model.DowngradeEnabled && ((args.Operation == RelatedOperation.Downgrade) || (version > Model.Version)))
+                                        if (!Model.DowngradeEnabled && ((args.Operation == RelatedOperation.Downgrade) || (args.Version > Model.Version)))
                                         {
                                                 Model.ReturnCode = ReturnCode.ERROR_NEWER_VERSION_INSTALLED;
                                                 Model.ResultMessage = Model.GetLocalizedString("IDS_INTEL_NEWER_PRODUCT_INSTALLED");

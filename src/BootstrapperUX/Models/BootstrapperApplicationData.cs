@@ -96,8 +96,7 @@ namespace BootstrapperUX.Models
                 Bundle.DisplayName = displayName;
             }
 
-            var packages = ParsePackagesFromXml(xmlDocWrapper);
-            Bundle.Packages = packages;
+            Bundle.Packages = ParsePackagesFromXml(xmlDocWrapper);
             ParsePayloadsFromXml(xmlDocWrapper);
         }
 
@@ -117,7 +116,7 @@ namespace BootstrapperUX.Models
                 Package package = null;
 
                 var packageId = GetStringAttribute(packageNode, "Package") ?? throw new ArgumentNullException("id");
-                var correspondingFeature = default(ISelectableFeature);
+                ISelectableFeature correspondingFeature = null;
                 foreach (var keyValuePair in m_model.BundleDefinition.SelectableFeatures)
                 {
                     var feature = keyValuePair.Value;

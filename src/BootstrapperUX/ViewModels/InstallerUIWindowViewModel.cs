@@ -342,7 +342,7 @@ namespace BootstrapperUX.ViewModels
 
                 switch (args.PropertyName)
                 {
-                    case ("State"):
+                    case "State":
                         if (this.Model.State == InstallBundleState.Applied)
                         {
                             this.SwitchCurrentView(this.FinalizeView);
@@ -455,16 +455,16 @@ namespace BootstrapperUX.ViewModels
                         }
 
                         break;
-                    case ("CurrentPackage"):
+                    case "CurrentPackage":
                         progressViewModel.UpdateProgressMessage(this.Model.CurrentPackage);
                         break;
-                    case ("CurrentProgress"):
+                    case "CurrentProgress":
                         progressViewModel.ProgressValue = this.Model.CurrentProgress;
                         break;
-                    case ("ResultMessage"):
+                    case "ResultMessage":
                         finalizeViewModel.InstallResultMessage = this.Model.ResultMessage;
                         break;
-                    case ("UpgradeAction"):
+                    case "UpgradeAction":
                         if (this.Model.UpgradeAction == RelatedOperation.MajorUpgrade ||
                             this.Model.UpgradeAction == RelatedOperation.MinorUpdate)
                         {
